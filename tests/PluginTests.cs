@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -131,6 +132,11 @@ namespace Tests {
 			Assert.Equal(2, previews.Count);
 			Bitmap bmp = Assert.Single(captured);
 			Assert.Equal(new Size(Width, Height), bmp.Size);
+			for (int y = 0; y < Height; y++) {
+				for (int x = 0; x < Width; x++) {
+					Assert.Equal(Striped(x, y), bmp.GetPixel(x, y).R);
+				}
+			}
 			Assert.Equal("Processing", States().Last());
 		}
 
@@ -173,6 +179,27 @@ namespace Tests {
 			int count = States().Count;
 			plugin.Stop();
 			Assert.Equal(count, States().Count);
+		}
+
+		[Fact]
+		public void CalibrateReaderThatNeedsIt() {
+			Environment.SetEnvironmentVariable("DPURUNET_STATUS", "DP_STATUS_NEED_CALIBRATION");
+			Started();
+			plugin.Calibrate(null);
+			Assert.Equal(Status.States.Ready, plugin.State);
+			CapturedOne();
+		}
+
+		[Fact]
+		public void CalibrateSkipsBusyReader() {
+			Environment.SetEnvironmentVariable("DPURUNET_STATUS", "DP_STATUS_BUSY");
+			StringWriter log = new StringWriter();
+			Trace.Listeners.Add(new TextWriterTraceListener(log));
+			Started();
+			plugin.Calibrate(null);
+			Trace.Flush();
+			Assert.Contains("DigitalPersonaUareUCapturePlugin: Device was busy, skipping calibration!", log.ToString());
+			Assert.Equal(Status.States.Ready, plugin.State);
 		}
 	}
 }

@@ -354,11 +354,10 @@ namespace Calbevex.DCCM.DCCI.Device.Plugin.Fingerprint.DigitalPersona {
 				 bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
 									   ImageLockMode.WriteOnly,
 									   PixelFormat.Format8bppIndexed);
-			_data.Stride = -bmp.Width;
 			for (int y = 0; y <= bmp.Height - 1; y++) {
 				System.Runtime.InteropServices.Marshal.Copy(bytes,
-																	bmp.Width * ((bmp.Height - 1) - y),
-																	_data.Scan0 + (bmp.Width * y),
+																	bmp.Width * y,
+																	_data.Scan0 + (_data.Stride * y),
 																	bmp.Width);
 			}
 			bmp.UnlockBits(_data);
@@ -466,7 +465,8 @@ namespace Calbevex.DCCM.DCCI.Device.Plugin.Fingerprint.DigitalPersona {
 					System.Threading.Thread.Sleep(50);
 					return CheckDeviceStatus(--failOnBusyAfter);
 				}
-			} else if (currentReader.Status.Status != DPUruNet.Constants.ReaderStatuses.DP_STATUS_READY) {
+			} else if (currentReader.Status.Status != DPUruNet.Constants.ReaderStatuses.DP_STATUS_READY &&
+				currentReader.Status.Status != DPUruNet.Constants.ReaderStatuses.DP_STATUS_NEED_CALIBRATION) {
 				LogError("Unexpected device status: " + currentReader.Status.Status);
 				Error = new Exception("Reader Status - " + currentReader.Status.Status);
 				return false;
