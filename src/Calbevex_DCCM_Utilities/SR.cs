@@ -24,8 +24,8 @@ namespace Calbevex.DCCM.Utilities
 		static SR()
 		{
 			Assembly asm = Assembly.GetExecutingAssembly();
-			var rnames = asm.GetTypes();
-			foreach (Type t in rnames)
+			var types = asm.GetTypes();
+			foreach (Type t in types)
 			{
 				if (t.FullName.EndsWith("Strings"))
 				{
