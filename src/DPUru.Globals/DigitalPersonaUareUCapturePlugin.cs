@@ -22,8 +22,7 @@ namespace Calbevex.DCCM.DCCI.Device.Plugin.Fingerprint.DigitalPersona {
 
 		//fields must immutable for plug-in lifetime
 		internal const String DefaultTitle = "Fingerprint Capture";
-		private
-		Api.previewResultDelegate _previewResultDelegate;
+		private Api.previewResultDelegate _previewResultDelegate;
 
 		private Api.capturedResultDelegate _capturedResultDelegate;
 		private Api.statusDelegate _statusDelegate;
@@ -45,7 +44,7 @@ namespace Calbevex.DCCM.DCCI.Device.Plugin.Fingerprint.DigitalPersona {
 		}
 
 		/// <summary>
-		/// get_Parameters
+		/// Device parameters
 		/// </summary>
 		/// <value></value>
 		/// <returns>Dictionary with key/values
