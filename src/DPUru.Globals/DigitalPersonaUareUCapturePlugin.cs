@@ -335,13 +335,6 @@ namespace Calbevex.DCCM.DCCI.Device.Plugin.Fingerprint.DigitalPersona {
 		}
 
 		private Bitmap CreateBitmap(byte[] bytes, int width, int height) {
-			byte[] rgbBytes = new byte[bytes.Length * 3];
-
-			for (int i = 0; i <= (bytes.Length - 1); i++) {
-				rgbBytes[(i * 3)] = bytes[i];
-				rgbBytes[(i * 3) + 1] = bytes[i];
-				rgbBytes[(i * 3) + 2] = bytes[i];
-			}
 			Bitmap bmp = new Bitmap(width, height, PixelFormat.Format8bppIndexed);
 			bmp.SetResolution(500, 500);
 			ColorPalette pal = bmp.Palette;
@@ -349,17 +342,17 @@ namespace Calbevex.DCCM.DCCI.Device.Plugin.Fingerprint.DigitalPersona {
 				pal.Entries[i] = Color.FromArgb(i, i, i);
 			}
 			bmp.Palette = pal;
-			System.Drawing.Imaging.BitmapData _data =
+			BitmapData bitmapData =
 				 bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
 									   ImageLockMode.WriteOnly,
 									   PixelFormat.Format8bppIndexed);
 			for (int y = 0; y <= bmp.Height - 1; y++) {
 				System.Runtime.InteropServices.Marshal.Copy(bytes,
 																	bmp.Width * y,
-																	_data.Scan0 + (_data.Stride * y),
+																	bitmapData.Scan0 + (bitmapData.Stride * y),
 																	bmp.Width);
 			}
-			bmp.UnlockBits(_data);
+			bmp.UnlockBits(bitmapData);
 			return bmp;
 		}
 
